@@ -76,9 +76,9 @@ test("B: a root data folder, a missing node.exe and a missing app/ each stop wit
   }
 });
 
-test("C: the launcher makes the data folder and starts the server and the window script", () => {
+test("C: the launcher makes the data folder, even one ending in a backslash, and starts the server and the window script", () => {
   const box = sandbox();
-  const data = path.join(box.dir, "new models");
+  const data = path.join(box.dir, "new models\\");
   const dir = install(box, data);
   const r = mono(box, path.join(dir, "ForgeLauncher.exe"), []);
   assert.equal(r.status, 0, r.stderr);

@@ -12,8 +12,9 @@ internal static class ForgeLauncher
 
   private static string Q(string s)
   {
-    // Wraps the text in quotes so a path with spaces stays one argument.
-    return "\"" + s + "\"";
+    // Wraps the text in quotes so a path with spaces stays one argument. Trailing backslashes are
+    // doubled so they do not escape the closing quote.
+    return "\"" + s + new string('\\', s.Length - s.TrimEnd('\\').Length) + "\"";
   }
 
   private static void Stop(string text)
