@@ -5,7 +5,7 @@ import fs from "node:fs";
 import os from "node:os";
 import path from "node:path";
 
-const setup = path.join(import.meta.dirname, "../001_part/bin/Debug/net48/ForgeSetup.exe");
+const setup = path.join(import.meta.dirname, "../ForgeSetup/bin/Debug/net48/ForgeSetup.exe");
 
 // A folder of the test's own, with TMPDIR and HOME inside it.
 function sandbox() {
