@@ -10,7 +10,7 @@ internal static class ForgeLauncher
   // so messages go to a dialog.
   private static bool printing;
 
-  private static string Q(string s)
+  private static string Quote(string s)
   {
     // Wraps the text in quotes so a path with spaces stays one argument. Trailing backslashes are
     // doubled so they do not escape the closing quote.
@@ -57,18 +57,18 @@ internal static class ForgeLauncher
     try { logDir = Path.Combine(Path.GetDirectoryName(dataDir), "server.log"); }
     catch (Exception) { Stop("FORGE 3D cannot start: the place for its models in installed.json is not a folder Windows can use:\n" + dataDir + "\n\nRun the FORGE 3D installer again to set it."); }
 
-    string serverArgs = Q(Path.Combine(appFolder, "server.js"))
-                      + " --data=" + Q(dataDir)
-                      + " --log=" + Q(logDir)
+    string serverArgs = Quote(Path.Combine(appFolder, "server.js"))
+                      + " --data=" + Quote(dataDir)
+                      + " --log=" + Quote(logDir)
                       + " --quit-when-idle=3";
 
-    string browserArgs = Q(Path.Combine(appFolder, "open-window.mjs"));
+    string browserArgs = Quote(Path.Combine(appFolder, "open-window.mjs"));
 
     // The console run only prints both command lines. It creates no folder and starts nothing.
     if (args.Length > 0 && args[0] == "--print")
     {
-      Console.WriteLine(Q(node) + " " + serverArgs);
-      Console.WriteLine(Q(node) + " " + browserArgs);
+      Console.WriteLine(Quote(node) + " " + serverArgs);
+      Console.WriteLine(Quote(node) + " " + browserArgs);
       return;
     }
     // Before the server reads it, for a data folder that has not been made yet.

@@ -68,10 +68,10 @@ internal static class ForgeSetup
                 return Done(1, quiet, root);
             }
 
-            code = Run(node, Q(System.IO.Path.Combine(payload, "install.mjs")) + " --no-start" + passed, root);
+            code = Run(node, Quote(System.IO.Path.Combine(payload, "install.mjs")) + " --no-start" + passed, root);
             // The follow-up step runs only when the installer exited with 0; otherwise the
             // installer's code is returned.
-            if (code == 0) code = Run(node, Q(System.IO.Path.Combine(payload, "light-mark.mjs")) + passed, root);
+            if (code == 0) code = Run(node, Quote(System.IO.Path.Combine(payload, "light-mark.mjs")) + passed, root);
         }
         catch (System.Exception exc)
         {
@@ -126,7 +126,7 @@ internal static class ForgeSetup
     /// are literal except before a quote, so a run of n backslashes becomes 2n+1 before an embedded
     /// quote and 2n at the closing quote. Example: C:\a\ becomes "C:\a\\".
     /// </summary>
-    static string Q(string s)
+    static string Quote(string s)
     {
         var sb = new System.Text.StringBuilder("\"");
         int slashes = 0;
@@ -147,7 +147,7 @@ internal static class ForgeSetup
         string joined = "";
         // Every argument except --no-pause is forwarded. Each one gets a leading space, so the
         // result appends directly after a script path.
-        foreach (string a in args) if (a != "--no-pause") joined += " " + Q(a);
+        foreach (string a in args) if (a != "--no-pause") joined += " " + Quote(a);
         return joined;
     }
 }
