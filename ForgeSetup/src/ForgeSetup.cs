@@ -33,9 +33,8 @@ internal static class ForgeSetup
                     System.Console.WriteLine("  This setup file is not whole: it carries no installer. Download it again.");
                     return Done(1, quiet, root);
                 }
-                var archive = new System.IO.Compression.ZipArchive(stream,
-                    System.IO.Compression.ZipArchiveMode.Read);
-                try
+                using (var archive = new System.IO.Compression.ZipArchive(stream,
+                    System.IO.Compression.ZipArchiveMode.Read))
                 {
                     // ZipFile.ExtractToDirectory refuses a folder that already contains one of its
                     // entries, so unpack by hand. A zip entry can never climb out of this folder.
@@ -57,7 +56,6 @@ internal static class ForgeSetup
                         System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, target, true);
                     }
                 }
-                finally { if (archive != null) archive.Dispose(); }
             }
 
             string payload = System.IO.Path.Combine(root, "payload");
